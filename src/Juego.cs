@@ -115,7 +115,7 @@ namespace WelneLor
                     DateTime cuando;
                     if (linea.StartsWith("[") && linea.Length > 20 && DateTime.TryParseExact(linea.Substring(1, 19),
                             "yyyy.MM.dd-HH.mm.ss", CultureInfo.InvariantCulture, DateTimeStyles.None, out cuando)
-                        && cuando < desde.AddSeconds(-1)) continue;
+                        && cuando.AddSeconds(1) < desde) continue;
                     string host = linea.Substring(i + 16).Trim().Split(' ', '/', '?')[0];
                     if (host.Length > 0 && !r.Contains(host)) r.Add(host);
                 }

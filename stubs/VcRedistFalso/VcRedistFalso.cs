@@ -1,7 +1,8 @@
 // Stand-in for Microsoft's Visual C++ x64 redistributable installer (not to be had here). Run with
 // /install /quiet /norestart it marks the runtime installed in the registry, where
 // Prerrequisitos looks, and exits 0; VCREDIST_FALSO_CODIGO makes it exit with that code instead
-// (1602: the user's refusal) without marking anything.
+// (1602: the user's refusal) without marking anything. Linux keeps only the low 8 bits of an exit
+// code, so under Mono 1602 arrives as 66 and takes the launcher's other-failure branch.
 using System;
 using Microsoft.Win32;
 
