@@ -24,9 +24,15 @@ echo "Web de descargas: http://127.0.0.1:$puertoWeb/ (sitio $sitio) · servidor 
 datos=${XDG_DATA_HOME:-$HOME/.local/share}/WelneLor
 mkdir -p "$datos"
 printf 'canal=%s\norigen=http://127.0.0.1:%s/\nservidor=127.0.0.1:%s\n' "$canal" "$puertoWeb" "$puertoJuego" > "$datos/canal.ini"
-export PATH="$aqui:$PATH" MONO_IOMAP=all
-if [ -n "${DISPLAY:-}" ]; then
+export PATH="$aqui:$PATH" MONO_IOMAP=all aqui
+# Tras una autoactualización sigue el launcher reiniciado (--reinicio): los sustitutos esperan.
+lanzar() {
   mono "$aqui/bin/lanzador/WelneLor.exe" "$@"
+  while pgrep -f -- "WelneLor.exe --reinicio" >/dev/null; do sleep 1; done
+}
+export -f lanzar
+if [ -n "${DISPLAY:-}" ]; then
+  lanzar "$@"
 else
-  xvfb-run -a -s "-screen 0 1280x900x24" mono "$aqui/bin/lanzador/WelneLor.exe" "$@"
+  xvfb-run -a -s "-screen 0 1280x900x24" bash -c 'lanzar "$@"' _ "$@"
 fi
