@@ -40,7 +40,6 @@ namespace WelneLor
                     case "--canal": canal = siguiente; i++; break;
                     case "--clave": clave = siguiente; i++; break;
                     case "--reinicio": int.TryParse(siguiente, out reinicio); i++; break;
-                    default: Registro.Escribir("Argumento desconocido: " + args[i]); break;
                 }
             }
             if (reinicio > 0)

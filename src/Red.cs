@@ -16,6 +16,11 @@ namespace WelneLor {
         private static readonly object freno = new object();
         private static long libreDesde;
 
+        // Los hilos del motor bajan a la vez: sin esto, .NET abre solo dos conexiones por web.
+        static Red() {
+            ServicePointManager.DefaultConnectionLimit = 16;
+        }
+
         public sealed class ErrorHttp : IOException {
             public readonly int Codigo;
             // Lo que pide Retry-After; 0 sin él.
