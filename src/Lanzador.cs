@@ -90,6 +90,8 @@ namespace WelneLor
         /// arrived while ocupado blocked Actualizar.
         /// </summary>
         private volatile bool reactualizar;
+        /// <summary>Asks for Jugar right after the current work ends (--jugar on an up-to-date install).</summary>
+        private volatile bool jugarDespues;
 
         public Lanzador(Ajustes ajustes)
         {
@@ -813,6 +815,12 @@ namespace WelneLor
                     IVista v = vista;
                     if (v != null) v.EnInterfaz(delegate { Actualizar(false); });
                 }
+                if (jugarDespues)
+                {
+                    jugarDespues = false;
+                    IVista v = vista;
+                    if (v != null) v.EnInterfaz(delegate { Jugar(); });
+                }
             }
         }
 
@@ -947,8 +955,8 @@ namespace WelneLor
                 if (JugarAlTerminar)
                 {
                     JugarAlTerminar = false;
-                    IVista v4 = vista;
-                    v4.EnInterfaz(delegate { Jugar(); });
+                    // Jugar runs from Trabajar's finally block, once ocupado is clear.
+                    jugarDespues = true;
                 }
                 FinDeTrabajo();
                 return;

@@ -256,6 +256,15 @@ namespace WelneLor.Pruebas
                 Environment.SetEnvironmentVariable("JUEGO_FALSO_SALIDA", "0:3");
                 l.Jugar();
                 Entorno.Esperar(() => v.Avisos.Contains("cerrado_pronto:3"));
+
+                // Con --jugar, la comprobación de una instalación al día abre el juego sola.
+                Environment.SetEnvironmentVariable("JUEGO_FALSO_SALIDA", "1:0");
+                var v2 = new Vista();
+                var l2 = e.Lanzador(v2);
+                l2.JugarAlTerminar = true;
+                l2.Arrancar();
+                Entorno.Esperar(() => v2.Hay(v2.Avisos, "abriendo"));
+                Assert.DoesNotContain("ocupado", v2.Avisos);
             }
         }
 
