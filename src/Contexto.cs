@@ -62,7 +62,8 @@ internal sealed class Contexto : ApplicationContext {
         var nueva = new VentanaSencilla(lanzador, true);
         Poner(nueva);
         nueva.Show();
-        vieja.Close();
+        // Dispose y no Close: el cierre de la ventana web pausaría las descargas.
+        vieja.Dispose();
     }
 }
 }
