@@ -133,7 +133,8 @@ namespace WelneLor
                     }
                 }
             }
-            catch (Exception ex) { Registro.Escribir("No se pudieron leer los ajustes: " + ex.Message); }
+            // Unreadable counts as missing, so the defaults are never saved over the file.
+            catch (Exception ex) { existia = false; Registro.Escribir("No se pudieron leer los ajustes: " + ex.Message); }
             // Ajustes antiguos (de antes de que existiera «idioma_elegido»): si ya había idioma guardado, no
             // se vuelve a preguntar; y el idioma del juego arranca como el elegido.
             if (existia && !teniaElegido) { r.IdiomaElegido = true; if (!teniaJuego) r.IdiomaJuego = r.Idioma; }

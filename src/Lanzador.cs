@@ -277,7 +277,11 @@ namespace WelneLor
             // A key with the wrong form is refused here without touching the network.
             if (!Probador.Valida(clave))
             {
-                vista.Clave(Probador.Cargar() != null, "clave_mala", null); return;
+                string vieja = Probador.Cargar();
+                vista.Clave(vieja != null, "clave_mala", null);
+                // Una clave del arranque que no vale deja seguir con la guardada.
+                if (!continuado && vieja != null) { Red.Autorizacion = Probador.Cabecera(vieja); Continuar(); }
+                return;
             }
             ThreadPool.QueueUserWorkItem(delegate
             {
@@ -314,7 +318,12 @@ namespace WelneLor
                 v.EnInterfaz(delegate
                 {
                     v.Clave(hay, error, detalle);
-                    if (error != null) return;
+                    if (error != null)
+                    {
+                        // Una clave del arranque que no vale deja seguir con la guardada.
+                        if (!continuado && hay) { Red.Autorizacion = Probador.Cabecera(Probador.Cargar()); Continuar(); }
+                        return;
+                    }
                     v.Aviso("clave_ok", null);
                     Situacion s = Ahora;
                     // First valid key: start the normal flow. Later keys only retry work that
@@ -1306,6 +1315,9 @@ namespace WelneLor
                         if (RegistrarServidores("Servidores del login", antesDeJugar)) break;
                         Thread.Sleep(2000);
                     }
+                    // El límite de descarga vuelve a contar cuando se cierra el juego.
+                    try { p.WaitForExit(); } catch { }
+                    AjustarLimite();
                 }
                 else if (quedarse && !salio)
                 {
@@ -1449,7 +1461,9 @@ namespace WelneLor
             try
             {
                 Directory.CreateDirectory(nueva);
-                File.Copy(Exe, Path.Combine(nueva, NombreExe), true);
+                // No se copia sobre sí mismo al volver a la carpeta de la que arrancó.
+                if (!string.Equals(Path.GetFullPath(Exe), Path.Combine(nueva, NombreExe), StringComparison.OrdinalIgnoreCase))
+                    File.Copy(Exe, Path.Combine(nueva, NombreExe), true);
                 MarcaInternet.Quitar(Path.Combine(nueva, NombreExe));
                 if (!SinAccesos)
                 {

@@ -911,7 +911,8 @@ namespace WelneLor {
                     h.TransformFinalBlock(new byte[0], 0, 0);
                     comprobado = Huella.Hex(h.Hash);
                 } else {
-                    comprobado = Huella.DeArchivo(tmp, null, () => Parar);
+                    try { comprobado = Huella.DeArchivo(tmp, null, () => Parar); }
+                    catch (OperationCanceledException) { throw new PausaException(); }
                 }
                 // On a mismatch both the temp file and the marker are deleted, so the next attempt
                 // starts from zero.

@@ -71,6 +71,14 @@ namespace WelneLor.Pruebas
                 l2.Arrancar();
                 Assert.Equal("True ", v2.Claves.Single());
                 Entorno.Esperar(() => l2.Ahora.Version == "1.0.0");
+
+                // Una clave rechazada en la línea de órdenes deja seguir con la guardada.
+                l2.Parar();
+                Red.Autorizacion = null;
+                var l3 = e.Lanzador(new Vista());
+                l3.ClaveInicial = "ana:equivocada";
+                l3.Arrancar();
+                Entorno.Esperar(() => l3.Ahora.Modo == "instalar" && l3.Ahora.Version == "1.0.0");
             }
         }
 
@@ -228,8 +236,13 @@ namespace WelneLor.Pruebas
                 Entorno.Esperar(() => l.Ahora.Modo == "aldia" && !l.Ocupado && l.Ahora.Carpeta == nueva);
                 Assert.Equal(0, TrozosABajar(e.Registro, "1.0.0")[2]);
                 Assert.Equal(e.Instalacion, l.Ahora.Anterior);
+                // De vuelta a la carpeta de la que arrancó el launcher.
+                typeof(Lanzador).GetField("Exe").SetValue(l, Path.Combine(e.Instalacion, Lanzador.NombreExe));
+                l.CambiarCarpeta(e.Instalacion);
+                Entorno.Esperar(() => l.Ahora.Modo == "aldia" && !l.Ocupado && l.Ahora.Carpeta == e.Instalacion);
+                Assert.Equal(nueva, l.Ahora.Anterior);
                 l.BorrarAnterior();
-                Assert.False(Directory.Exists(e.Instalacion));
+                Assert.False(Directory.Exists(nueva));
                 Assert.Contains("anterior_borrada", v.Avisos);
             }
         }
