@@ -653,10 +653,10 @@ namespace WelneLor
         {
             // Reads the manifest on disk, not the web one, since this decides work while the game
             // is running.
-            ManifiestoUE5 volado = Motor.LeerInstalado(Carpeta);
-            if (volado == null || !volado.TieneRegiones) return new List<string>();
+            ManifiestoUE5 instalado = Motor.LeerInstalado(Carpeta);
+            if (instalado == null || !instalado.TieneRegiones) return new List<string>();
             List<string> hechas = Motor.LeerRegiones(Carpeta) ?? new List<string>();
-            List<string> quieren = volado.RegionesElegidas(Ajustes.Regiones);
+            List<string> quieren = instalado.RegionesElegidas(Ajustes.Regiones);
             return quieren.Where(id => !hechas.Contains(id)).ToList();
         }
 
@@ -733,8 +733,9 @@ namespace WelneLor
         private void Trabajar(bool reparar, string anterior, bool soloSegundo)
         {
             string carpeta = Carpeta;
-            ManifiestoUE5 volado = Motor.LeerInstalado(carpeta);
-            { string previa = volado != null ? volado.version : null; Cambiar(delegate(Situacion x) { x.Previa = previa; }); }
+            ManifiestoUE5 instalado = Motor.LeerInstalado(carpeta);
+            string previa = instalado != null ? instalado.version : null;
+            Cambiar(delegate(Situacion x) { x.Previa = previa; });
             int cortes = 0;
             try
             {
@@ -748,8 +749,8 @@ namespace WelneLor
                     {
                         // After a network cut with the game now open, the retry only does
                         // background work instead of touching files in use.
-                        bool soloInt = soloSegundo || (cortes > 0 && Instalado && Juego.Abierto(carpeta));
-                        Pasada(m, carpeta, reparar, anterior, soloInt);
+                        bool soloFondo = soloSegundo || (cortes > 0 && Instalado && Juego.Abierto(carpeta));
+                        Pasada(m, carpeta, reparar, anterior, soloFondo);
                         break;
                     }
                     catch (PausaException)
@@ -782,10 +783,9 @@ namespace WelneLor
                             continue;
                         }
                         Registro.Escribir("Actualización fallida: " + ex);
-                        bool segundoPuesto = Ahora.Segundo;
                         // Background downloads keep the game playable; the failure shows as a
                         // pause with the reason.
-                        if (segundoPuesto)
+                        if (Ahora.Segundo)
                         {
                             // Se bajaba en segundo plano: se muestra pausada, no
                             // como un fallo.
@@ -861,7 +861,7 @@ namespace WelneLor
         /// </summary>
         private void Pasada(Motor m, string carpeta, bool reparar, string anterior, bool soloSegundo)
         {
-            byte[] firma = null;
+            byte[] bytesManifiesto = null;
             ManifiestoUE5 nuevo;
             bool sinWeb = false;
             if (soloSegundo)
@@ -871,9 +871,9 @@ namespace WelneLor
                 nuevo = Motor.LeerInstalado(carpeta);
                 if (nuevo == null) throw new FalloLanzador("otro",
                     "No hay una instalación con la que seguir.", null);
-                // In these two branches the installed manifest's bytes take the signature's place
-                // for the engine.
-                firma = File.ReadAllBytes(Motor.RutaInstalado(carpeta));
+                // In these two branches the engine gets the installed manifest's bytes instead of
+                // the web's.
+                bytesManifiesto = File.ReadAllBytes(Motor.RutaInstalado(carpeta));
                 manifiesto = nuevo;
                 PonerRegiones(nuevo);
                 Cambiar(delegate(Situacion x) { x.Version = nuevo.version; });
@@ -882,26 +882,24 @@ namespace WelneLor
             {
                 // Si no hay web y ya hay un juego instalado, se sigue con el que
                 // hay: una caída de la web no puede impedir jugar.
-                try { nuevo = BajarManifiesto(out firma); }
+                try { nuevo = BajarManifiesto(out bytesManifiesto); }
                 catch (FalloLanzador fallo)
                 {
-                    ManifiestoUE5 volado = Motor.LeerInstalado(carpeta);
-                    if (fallo.Clave != "web_caida" || volado == null) throw;
+                    ManifiestoUE5 instalado = Motor.LeerInstalado(carpeta);
+                    if (fallo.Clave != "web_caida" || instalado == null) throw;
                     Registro.Escribir("Web de descargas sin respuesta (" + fallo.Detalle
-                        + "): se usa la versión instalada " + volado.version);
-                    nuevo = volado;
-                    // Se usa la lista instalada en lugar de la firma de la web.
-                    firma = File.ReadAllBytes(Motor.RutaInstalado(carpeta));
+                        + "): se usa la versión instalada " + instalado.version);
+                    nuevo = instalado;
+                    // Se usa la lista instalada en lugar de la de la web.
+                    bytesManifiesto = File.ReadAllBytes(Motor.RutaInstalado(carpeta));
                     sinWeb = true;
                 }
                 manifiesto = nuevo;
-                {
-                    long necesita = TotalElegido(nuevo);
-                    long primera = TotalPrimera(nuevo);
-                    Cambiar(delegate(Situacion x)
-                    { x.Version = nuevo.version; x.Necesita = necesita;
-                      x.Primera = primera; });
-                }
+                long necesita = TotalElegido(nuevo);
+                long primera = TotalPrimera(nuevo);
+                Cambiar(delegate(Situacion x)
+                { x.Version = nuevo.version; x.Necesita = necesita;
+                  x.Primera = primera; });
                 PonerRegiones(nuevo);
                 // A newer launcher replaces this one and restarts; the rest of the pass is left to
                 // the new process.
@@ -917,22 +915,22 @@ namespace WelneLor
                 Ajustes.Guardar();
             }
             // Se deja lo obligatorio y lo elegido que ya está bajado.
-            List<string> hechas0 = Motor.LeerRegiones(carpeta) ?? new List<string>();
+            List<string> hechasAntes = Motor.LeerRegiones(carpeta) ?? new List<string>();
             // A first batch never adds a region not yet downloaded; those are downloaded after the
             // game becomes playable.
             List<string> aDejar = nuevo.TieneRegiones
-                ? nuevo.regiones.Where(r => r.obligatoria || (elegidas.Contains(r.id) && hechas0.Contains(r.id)))
+                ? nuevo.regiones.Where(r => r.obligatoria || (elegidas.Contains(r.id) && hechasAntes.Contains(r.id)))
                                 .Select(r => r.id).ToList()
                 : new List<string>();
             // Version installed before this pass, for showing the "updated" notice only when it
             // changed.
-            string noticiasAntes = Ahora.Previa;
+            string versionAntes = Ahora.Previa;
             if (!soloSegundo)
             {
                 // Primera tanda: lo obligatorio y lo elegido ya bajado; el resto
                 // se baja después.
                 m.RegionesElegidas = ManifiestoUE5.UnirRegiones(aDejar);
-                m.Ejecutar(nuevo, firma, reparar);
+                m.Ejecutar(nuevo, bytesManifiesto, reparar);
                 // Saved only after a web manifest installed, so a later matching signature means
                 // the disk is current.
                 if (!sinWeb) GuardarFirmaInstalada();
@@ -959,7 +957,7 @@ namespace WelneLor
                     x.RegionActual = null;
                 });
                 if (reparar) Aviso("reparado", m.Cambiados.ToString());
-                if (!sinWeb && !soloSegundo && noticiasAntes != null && noticiasAntes != nuevo.version)
+                if (!sinWeb && !soloSegundo && versionAntes != null && versionAntes != nuevo.version)
                     Aviso("actualizado", nuevo.version);
                 if (JugarAlTerminar)
                 {
@@ -980,7 +978,7 @@ namespace WelneLor
                 x.Anterior = anterior; x.RegionN = 0; x.RegionDe = pendientes.Count;
             });
             if (reparar && !soloSegundo) Aviso("reparado", m.Cambiados.ToString());
-            if (!soloSegundo && noticiasAntes != null && noticiasAntes != nuevo.version)
+            if (!soloSegundo && versionAntes != null && versionAntes != nuevo.version)
                 Aviso("actualizado", nuevo.version);
             // While regions download, the speed limit is checked every 15 s, to follow the game
             // opening or closing.
@@ -1004,18 +1002,18 @@ namespace WelneLor
                     x.RegionN = n; x.Hecho = 0; x.Total = 0; x.Velocidad = 0;
                 });
                 PonerRegiones(nuevo);
-                Motor m2 = CrearMotor(carpeta, null, true);
-                motor = m2;
+                Motor motorRegion = CrearMotor(carpeta, null, true);
+                motor = motorRegion;
                 // Adds this region to those already installed so the engine keeps them and removes
                 // none.
                 List<string> con = new List<string>(Motor.LeerRegiones(carpeta) ?? new List<string>());
                 if (!con.Contains(id)) con.Add(id);
-                m2.RegionesElegidas = ManifiestoUE5.UnirRegiones(con);
+                motorRegion.RegionesElegidas = ManifiestoUE5.UnirRegiones(con);
                 // Only this region's files are fetched in this engine run.
-                m2.SoloRegiones = new string[] { id };
-                m2.Ejecutar(nuevo, firma, false);
-                Registro.Escribir("Región «" + id + "» lista: bajado " + m2.Bajado
-                    + " B, aprovechado " + m2.Reutilizado + " B, " + m2.Cambiados + " archivos.");
+                motorRegion.SoloRegiones = new string[] { id };
+                motorRegion.Ejecutar(nuevo, bytesManifiesto, false);
+                Registro.Escribir("Región «" + id + "» lista: bajado " + motorRegion.Bajado
+                    + " B, aprovechado " + motorRegion.Reutilizado + " B, " + motorRegion.Cambiados + " archivos.");
                 PonerRegiones(nuevo);
                 Aviso("region_lista", r.nombre);
             }
@@ -1145,21 +1143,21 @@ namespace WelneLor
                     // Se están bajando las regiones que faltan: si la firma es
                     // igual a la instalada, no hay cambios publicados.
                     if (FirmaIgualALaInstalada()) return;
-                    byte[] b0;
-                    ManifiestoUE5 nuevo0 = BajarManifiesto(out b0);
-                    ManifiestoUE5 volado0 = Motor.LeerInstalado(Carpeta);
-                    if (volado0 != null && volado0.version != nuevo0.version)
+                    byte[] bytesEnWeb;
+                    ManifiestoUE5 enWeb = BajarManifiesto(out bytesEnWeb);
+                    ManifiestoUE5 enDisco = Motor.LeerInstalado(Carpeta);
+                    if (enDisco != null && enDisco.version != enWeb.version)
                     {
-                        versionPendiente = nuevo0.version;
-                        if (versionAvisada != nuevo0.version)
+                        versionPendiente = enWeb.version;
+                        if (versionAvisada != enWeb.version)
                         {
-                            versionAvisada = nuevo0.version;
-                            Registro.Escribir("Versión nueva publicada mientras se baja en segundo plano: " + nuevo0.version
+                            versionAvisada = enWeb.version;
+                            Registro.Escribir("Versión nueva publicada mientras se baja en segundo plano: " + enWeb.version
                                 + " (se instala al cerrar el juego).");
                             Bandeja b = Bandeja;
                             IVista v = vista;
                             if (b != null && v != null)
-                                v.EnInterfaz(delegate { b.Globo("version_nueva", nuevo0.version); });
+                                v.EnInterfaz(delegate { b.Globo("version_nueva", enWeb.version); });
                         }
                     }
                     return;
@@ -1175,11 +1173,11 @@ namespace WelneLor
                 if (ahora.Modo == "aldia" && FirmaIgualALaInstalada()) return;
                 byte[] bytes;
                 ManifiestoUE5 nuevo = BajarManifiesto(out bytes);
-                ManifiestoUE5 volado = Motor.LeerInstalado(Carpeta);
+                ManifiestoUE5 instalado = Motor.LeerInstalado(Carpeta);
                 bool masNuevo = nuevo.lanzador != null && new Version(nuevo.lanzador.version) > new Version(VersionLanzador);
                 // Offline status also starts an update, so the install leaves "sinweb" once the
                 // site is back.
-                if (volado == null || volado.version != nuevo.version || masNuevo || ahora.Modo == "sinweb")
+                if (instalado == null || instalado.version != nuevo.version || masNuevo || ahora.Modo == "sinweb")
                 {
                     Registro.Escribir("Versión nueva publicada: " + nuevo.version);
                     IVista v = vista;
@@ -1558,9 +1556,9 @@ namespace WelneLor
                     try
                     {
                         byte[] est = Red.Leer(Red.Url("estado.json"), 16384, 6000);
-                        using (MemoryStream ms0 = new MemoryStream(est))
+                        using (MemoryStream flujo = new MemoryStream(est))
                         {
-                            EstadoWeb e = (EstadoWeb)new DataContractJsonSerializer(typeof(EstadoWeb)).ReadObject(ms0);
+                            EstadoWeb e = (EstadoWeb)new DataContractJsonSerializer(typeof(EstadoWeb)).ReadObject(flujo);
                             if (e != null)
                             {
                                 webOk = true;
