@@ -195,7 +195,7 @@ namespace WelneLor {
             List<Fuente> l;
             if (!indice.TryGetValue(h, out l)) indice[h] = l = new List<Fuente>();
             // A loose block's name is its own hash, so it is marked safe and placed first without
-            // reading it. LeerRegion still checks its data before it is used.
+            // reading it. LeerRango still checks its data before it is used.
             if (f.EsObjeto) {
                 f.Segura = true;
                 l.Insert(0, f);
@@ -259,7 +259,7 @@ namespace WelneLor {
         }
 
         // Lee el rango de una fuente y lo da solo si coincide con la huella del trozo.
-        private static bool LeerRegion(Fuente f, Trozo t, out byte[] datos) {
+        private static bool LeerRango(Fuente f, Trozo t, out byte[] datos) {
             datos = null;
             try {
                 var buf = new byte[t.t];
@@ -301,7 +301,7 @@ namespace WelneLor {
                 byte[] datos;
                 // The first range that proves correct becomes safe and moves behind the loose
                 // blocks, so the next lookup of this hash needs no read.
-                if (LeerRegion(f, t, out datos)) {
+                if (LeerRango(f, t, out datos)) {
                     f.Segura = true;
                     l.RemoveAt(i);
                     int n = 0;
@@ -322,7 +322,7 @@ namespace WelneLor {
             for (int i = 0; i < l.Count; i++) {
                 var f = l[i];
                 byte[] datos;
-                if (f.Tamano == t.t && LeerRegion(f, t, out datos)) {
+                if (f.Tamano == t.t && LeerRango(f, t, out datos)) {
                     deObjeto = f.EsObjeto;
                     return datos;
                 }
@@ -442,8 +442,8 @@ namespace WelneLor {
                     var faltan = new Dictionary<string, Trozo>();
                     var usos = new Dictionary<string, int>();
                     var contados = new HashSet<string>();
-                    long mayorArchivo = 0, desdeCelda = 0, tambienSirveObjeto = 0, recorrido = 0;
-                    long totalServer = cambiados.Sum(a => a.tamano);
+                    long mayorArchivo = 0, desdeDisco = 0, sueltosYaBajados = 0, recorrido = 0;
+                    long totalCambiados = cambiados.Sum(a => a.tamano);
                     var mira = Stopwatch.StartNew();
                     foreach (var a in cambiados) {
                         long delArchivo = 0;
@@ -452,7 +452,7 @@ namespace WelneLor {
                             recorrido += t.t;
                             if (mira.ElapsedMilliseconds > 150) {
                                 mira.Restart();
-                                Informar("verificando", recorrido, totalServer, 0, a.ruta);
+                                Informar("verificando", recorrido, totalCambiados, 0, a.ruta);
                             }
                             bool hay = HayTrozo(t);
                             List<Fuente> fs;
@@ -468,13 +468,13 @@ namespace WelneLor {
                             } else {
                                 // Bytes copied from game files are counted per file. The largest
                                 // such total is used in the space check.
-                                desdeCelda += t.t;
+                                desdeDisco += t.t;
                                 delArchivo += t.t;
                             }
                             // Loose blocks already on disk count once each toward the download
                             // total, at their served size, so the progress bar starts partly
                             // filled.
-                            if (hay && fs[0].EsObjeto && contados.Add(t.h)) tambienSirveObjeto += t.Servido;
+                            if (hay && fs[0].EsObjeto && contados.Add(t.h)) sueltosYaBajados += t.Servido;
                         }
                         if (delArchivo > mayorArchivo) mayorArchivo = delArchivo;
                     }
@@ -485,21 +485,21 @@ namespace WelneLor {
                     long libre = new DriveInfo(Path.GetPathRoot(Instalacion)).AvailableFreeSpace;
                     if (libre < pedir) throw new FaltaSitioException(Path.GetPathRoot(Instalacion), pedir, libre);
                     planInternet = faltan.Values.Sum(t => t.Servido);
-                    planDisco = desdeCelda;
+                    planDisco = desdeDisco;
                     Registro.Escribir("Plan " + m.version + ": " + cambiados.Count + " archivos a cambiar, "
                         + faltan.Count + " trozos a bajar (" + Formato.Bytes(faltan.Values.Sum(t => t.Servido), "es")
-                        + "), " + Formato.Bytes(desdeCelda, "es") + " desde el disco.");
+                        + "), " + Formato.Bytes(desdeDisco, "es") + " desde el disco.");
 
                     cambiados = cambiados.OrderBy(a => Prioridad(a.ruta)).ToList();
-                    var pack = faltan.Values.ToList();
+                    var aBajar = faltan.Values.ToList();
                     int rondas = 0;
                     while (cambiados.Count > 0) {
                         // Rounds 0 to 3 may run. A fourth retry of missing chunks aborts with the
                         // first file still unbuilt.
                         if (rondas > 3) throw new IOException("No se pudo montar " + cambiados[0].ruta + ".");
                         // Only the first round counts the loose blocks that were already on disk.
-                        Descargar(pack, rondas == 0 ? tambienSirveObjeto : 0);
-                        foreach (var t in pack) {
+                        Descargar(aBajar, rondas == 0 ? sueltosYaBajados : 0);
+                        foreach (var t in aBajar) {
                             // Each downloaded block is added as a loose-block source at the front
                             // of its list.
                             if (File.Exists(RutaObjeto(t.h))) {
@@ -536,7 +536,7 @@ namespace WelneLor {
                         foreach (var t in reservas.Values) {
                             int x; usos.TryGetValue(t.h, out x); usos[t.h] = x + 1;
                         }
-                        pack = reservas.Values.ToList();
+                        aBajar = reservas.Values.ToList();
                         cambiados = pendientes;
                         rondas++;
                     }
@@ -721,7 +721,7 @@ namespace WelneLor {
             }
         }
 
-        // Lo que se va a bajar y a leer del disco, según el plan de trozos. Red es -1
+        // Lo que se va a bajar y a leer del disco, según el plan de trozos. planInternet es -1
         // mientras aún no se sabe.
         private long planInternet = -1, planDisco;
         public int Hilos = 8;
@@ -731,9 +731,9 @@ namespace WelneLor {
             if (lista.Count == 0) return;
             Directory.CreateDirectory(Objetos);
             // The total includes bytes already counted by the caller.
-            long total = lista.Sum(t => t.Servido) + yaBajado, hecho = 0;
+            long total = lista.Sum(t => t.Servido) + yaBajado;
             // Lo ya bajado a medias cuenta desde el principio.
-            hecho = yaBajado;
+            long hecho = yaBajado;
             foreach (var t in lista) {
                 var fp = RutaObjeto(t.h) + ".parte";
                 // Partial files count toward progress, capped at the chunk's served size.
@@ -741,7 +741,7 @@ namespace WelneLor {
             }
             // Bajado gets only the bytes added during this call, not the partial or already-held
             // ones.
-            long descargadoNuevo = hecho;
+            long hechoAlEmpezar = hecho;
             // Chunks are queued in hash order.
             var cola = new Queue<Trozo>(lista.OrderBy(t => t.h));
             error = null;
@@ -776,16 +776,16 @@ namespace WelneLor {
             var mira = Stopwatch.StartNew();
             while (hilos.Any(h => h.IsAlive)) {
                 Thread.Sleep(200);
-                long h2 = Interlocked.Read(ref hecho);
-                double t2 = mira.Elapsed.TotalSeconds;
-                muestras.Enqueue(new KeyValuePair<double, long>(t2, h2));
-                while (muestras.Count > 2 && t2 - muestras.Peek().Key > 4) muestras.Dequeue();
+                long hechoAhora = Interlocked.Read(ref hecho);
+                double segundos = mira.Elapsed.TotalSeconds;
+                muestras.Enqueue(new KeyValuePair<double, long>(segundos, hechoAhora));
+                while (muestras.Count > 2 && segundos - muestras.Peek().Key > 4) muestras.Dequeue();
                 var p = muestras.Peek();
                 // Speed shows 0 until the window spans more than 0.3 s.
-                double v = t2 - p.Key > 0.3 ? (h2 - p.Value) / (t2 - p.Key) : 0;
-                Informar("descargando", h2, total, Math.Max(0, v), null);
+                double v = segundos - p.Key > 0.3 ? (hechoAhora - p.Value) / (segundos - p.Key) : 0;
+                Informar("descargando", hechoAhora, total, Math.Max(0, v), null);
             }
-            Bajado += Interlocked.Read(ref hecho) - descargadoNuevo;
+            Bajado += Interlocked.Read(ref hecho) - hechoAlEmpezar;
             if (error != null) {
                 if (error is FalloLanzador) throw error;
                 throw new IOException(error.Message, error);
