@@ -75,10 +75,10 @@ namespace WelneLor
         public string Modo = "ventana";
         public string AlJugar = "minimizar";  // qué hace el launcher al abrir el juego
         public int Calidad = 2;               // 0 mínima, 1 baja, 2 media, 3 alta
-        public int LimiteJuego = 12;          // límite automático de FPS del juego, en FPS; 0 = sin límite
+        public int LimiteJuego = 12;          // límite de descarga con el juego abierto, en MB/s; 0 = sin límite
         public static readonly string[] Modos = { "ventana", "completa" };
 
-        /// <summary>Valores del límite automático de FPS de la partida. 0 desactiva el límite.</summary>
+        /// <summary>Valores del límite de descarga con el juego abierto, en MB/s. 0 desactiva el límite.</summary>
         public static readonly int[] Limites = { 0, 4, 8, 12, 25, 50 };
         public string Regiones;               // regiones marcadas, separadas por comas
 
@@ -87,8 +87,8 @@ namespace WelneLor
         /// <summary>Idioma de Windows del usuario: si es español, catalán, gallego o vasco, el del launcher es español; en cualquier otro, inglés.</summary>
         public static string IdiomaDeWindows()
         {
-            string c = null;
-            if (string.IsNullOrEmpty(c)) try { c = CultureInfo.CurrentUICulture.TwoLetterISOLanguageName; } catch { c = "es"; }
+            string c;
+            try { c = CultureInfo.CurrentUICulture.TwoLetterISOLanguageName; } catch { c = "es"; }
             c = c.ToLowerInvariant();
             return (c == "es" || c == "ca" || c == "gl" || c == "eu") ? "es" : "en";
         }
