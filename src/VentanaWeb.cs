@@ -87,7 +87,7 @@ internal sealed class VentanaWeb : Form, IVista {
     // Opción sin la que no pasa nada: si esta Evergreen no las acepta, se sigue.
     private static void Opcional(Action a) { try { a(); } catch (Exception e) { Registro.Escribir("Ajuste de WebView2 no disponible: " + e.Message); } }
 
-    public Microsoft.Web.WebView2.Core.CoreWebView2 Nucleo { get { return web.CoreWebView2; } }
+    public CoreWebView2 Nucleo { get { return web.CoreWebView2; } }
     private System.Windows.Forms.Timer relojSonido;
     private int segundosSonido;
     private System.Windows.Forms.Timer guardiaJuego;
@@ -113,9 +113,9 @@ internal sealed class VentanaWeb : Form, IVista {
                 if (IsDisposed || lanzador.Ajustes.Silencio) {
                     return;
                 }
-                string valor = SonidoWindows.QuitarSilencio();
-                if (valor != null) {
-                    Registro.Escribir(valor);
+                string linea = SonidoWindows.QuitarSilencio();
+                if (linea != null) {
+                    Registro.Escribir(linea);
                 }
             };
         }
@@ -135,8 +135,8 @@ internal sealed class VentanaWeb : Form, IVista {
             // throttles its timers and media.
             if (FueraDePantalla) argumentos += " --disable-features=CalculateNativeWinOcclusion --disable-backgrounding-occluded-windows";
             opciones.AdditionalBrowserArguments = argumentos;
-            CoreWebView2Environment environment = await CoreWebView2Environment.CreateAsync(null, datosWeb, opciones);
-            await web.EnsureCoreWebView2Async(environment);
+            CoreWebView2Environment entorno = await CoreWebView2Environment.CreateAsync(null, datosWeb, opciones);
+            await web.EnsureCoreWebView2Async(entorno);
             var cw = web.CoreWebView2;
             var s = cw.Settings;
             s.IsScriptEnabled = true;
@@ -155,7 +155,7 @@ internal sealed class VentanaWeb : Form, IVista {
             Opcional(delegate { s.IsSwipeNavigationEnabled = false; });
             // Con el silencio elegido (o en pruebas) la página nace muda.
             if (lanzador.Ajustes.Silencio || Datos.MudoPorPruebas) {
-                cw.IsMuted = lanzador.Ajustes.Silencio || Datos.MudoPorPruebas;
+                cw.IsMuted = true;
             }
             // La página solo puede venir del disco del programa; nada de internet.
             cw.SetVirtualHostNameToFolderMapping(Anfitrion, Recursos.CarpetaWeb, CoreWebView2HostResourceAccessKind.Deny);
