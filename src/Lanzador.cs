@@ -20,8 +20,8 @@ namespace WelneLor
     {
         public const string NombreExe = "WelneLor.exe";
         /// <summary>
-        /// Twelve network retries with waits of 5, 10, 15 … s capped at 60 s, so the last attempts
-        /// wait 60 s each before the error is shown.
+        /// Twelve network retries with waits of 5, 10, 15 … s capped at 60 s, so the last attempt
+        /// waits 60 s before the error is shown.
         /// </summary>
         private const int MaxCortes = 12;
 
